@@ -1,0 +1,9 @@
+namespace IxdeRo.Mobile.Core.Model
+{
+    public class ValidationModel
+    {
+        public bool Valid { get; set; }
+
+        public string Error { get; set; }
+    }
+}
