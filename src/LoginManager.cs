@@ -1,4 +1,5 @@
 using IxdeRo.Mobile.Core.Environment;
+using AppContext = IxdeRo.Mobile.Core.Environment.AppContext;
 using IxdeRo.Mobile.Core.Model;
 using Newtonsoft.Json;
 using System;
