@@ -38,7 +38,6 @@ namespace PrismServer
         public static void Main(string[] args)
         {
             Start(args);
-            Console.WriteLine($"Prism stand-in on http://127.0.0.1:{args[0]}/ (span: {args.Contains("--span")}, older server: {args.Contains("--old")}, auto-login: {!args.Contains("--no-autologin")})");
             Thread.Sleep(Timeout.Infinite);
         }
 
@@ -48,6 +47,7 @@ namespace PrismServer
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{int.Parse(args[0])}/");
             listener.Start();
+            Console.WriteLine($"Prism stand-in on {listener.Prefixes.First()} (span: {server.span}, older server: {server.older}, auto-login: {server.autoLogin})");
             Task.Run(() => server.Serve(listener));
             return listener;
         }
