@@ -141,6 +141,12 @@ namespace IxdeRo.Mobile.Core
                         var parsedInputs = ParseInputs(responseHtml);
                         var postUrl = ParseFormAction(responseHtml);
 
+                        if (!parsedInputs.ContainsKey("RelayState") || !parsedInputs.ContainsKey("SAMLRequest"))
+                        {
+                            result.Error = "Service not available";
+                            break;
+                        }
+
                         var nvc = new List<KeyValuePair<string, string>>();
                         nvc.Add(new KeyValuePair<string, string>("RelayState", parsedInputs["RelayState"]));
                         nvc.Add(new KeyValuePair<string, string>("SAMLRequest", parsedInputs["SAMLRequest"]));
@@ -153,7 +159,7 @@ namespace IxdeRo.Mobile.Core
                         client.DefaultRequestHeaders.Accept.Clear();
                         client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 
-                        response = await client.PostAsync(string.Format("{0}/mobileapi/loginspan", model.PrismUrl), content);
+                        response = await client.PostAsync(string.Format("{0}/mobileapi/loginspan", model.PrismUrl.TrimEnd('/')), content);
 
                         if (response.IsSuccessStatusCode)
                         {

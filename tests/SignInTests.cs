@@ -126,13 +126,17 @@ namespace IxdeRo.Mobile.Core.Tests
         public async Task SignsInWithSpan()
         {
             var (server, url) = StartPrism("--span");
+            var (serverWithoutForm, urlWithoutForm) = StartPrism();
             using (server)
+            using (serverWithoutForm)
             {
                 var result = await SignIn(url, "secret");
+                var withoutForm = await LoginManager.AuthenticateUser(new LoginRequestModel { PrismUrl = urlWithoutForm + "/", PrismMode = Enumerations.PrismMode.PrismWithSpan, Username = "alice", Password = "secret" });
 
                 Assert.True(result.Valid, result.Error);
                 Assert.Equal(url + "/login/validate?authToken=" + result.AuthenticationToken, result.AuthenticationUrl);
                 Assert.True(LoginManager.IsLoginRedirect(result.AuthenticationUrl));
+                Assert.Equal((false, "Service not available"), (withoutForm.Valid, withoutForm.Error));
             }
         }
 
