@@ -233,7 +233,7 @@ namespace IxdeRo.Mobile.Core
             };
 
             string responseHtml = string.Empty;
-            bool isPrism162 = false;
+            bool isPrism = false;
 
             using (HttpClient client = new HttpClient())
             {
@@ -249,7 +249,7 @@ namespace IxdeRo.Mobile.Core
                         model = JsonConvert.DeserializeObject<PrismSettingsModel>(responseHtml);
                         if (!string.IsNullOrEmpty(model.APIVersion))
                         {
-                            isPrism162 = true;
+                            isPrism = true;
                         }
                     }
                 }
@@ -257,14 +257,14 @@ namespace IxdeRo.Mobile.Core
                 {
                 }
 
-                if (!isPrism162)
+                if (!isPrism)
                 {
                     try
                     {
                         responseHtml = await client.GetStringAsync("mobileapi/settings/about");
                         if (responseHtml.Equals("prism", StringComparison.OrdinalIgnoreCase))
                         {
-                            isPrism162 = true;
+                            isPrism = true;
                         }
                     }
                     catch (Exception)
@@ -275,7 +275,7 @@ namespace IxdeRo.Mobile.Core
                 
             }
 
-            if (isPrism162)
+            if (isPrism)
             {
                 using (HttpClient client = new HttpClient())
                 {
