@@ -216,9 +216,8 @@ namespace IxdeRo.Mobile.Core
 		{
 			AppContext.CurrentUser = null;
 
-			var emptyStr = string.Empty;
-			AppContext.AuthenticationUrl = emptyStr;
-			AppContext.AuthenticatedToken = emptyStr;
+			AppContext.AuthenticationUrl = string.Empty;
+			AppContext.AuthenticatedToken = string.Empty;
 		}
 
         #region private methods
